@@ -23,17 +23,8 @@ namespace Melbenor.Web.Common.AuthClient.Tests
         private static AuthenticationRequest Credentials(string email, string password) =>
             new AuthenticationRequest { Email = email, Password = password };
 
-        /// <summary>
-        /// A relay holding the token of a user it just created.
-        /// </summary>
-        private async Task<(AuthRelayService relay, ApplicationUserDTO user)> SignedInAsync(Guid? companyId = null)
-        {
-            var relay = server.NewRelay();
-            var email = NewEmail();
-            var user = await relay.CreateUserAsync(new CreateApplicationUserDTO { Email = email, Password = "secret", FirstName = "Ann", Surname = "Lee", CompanyId = companyId });
-            relay.SetAuthorizationToken(await relay.LoginUserAsync(Credentials(email, "secret")));
-            return (relay, user);
-        }
+        private Task<(AuthRelayService relay, ApplicationUserDTO user)> SignedInAsync(Guid? companyId = null) =>
+            server.SignedInAsync(companyId);
 
         [Fact]
         public async Task ServiceInfoAnswers()

@@ -1,3 +1,5 @@
+using Melbenor.Web.Common.Auth.Authentication;
+using Melbenor.Web.Common.Auth.DTO.Users;
 using Melbenor.Web.Common.AuthClient.IdentityStore;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -10,6 +12,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Melbenor.Web.Common.AuthClient.Tests
@@ -66,6 +69,18 @@ namespace Melbenor.Web.Common.AuthClient.Tests
             var services = new ServiceCollection();
             services.AddDorritecIdentity(options => options.AuthServerUrl = authServerUrl ?? AuthServerUrl);
             return services.BuildServiceProvider().GetRequiredService<AuthRelayService>();
+        }
+
+        /// <summary>
+        /// A relay holding the token of a user it just created, with password "secret".
+        /// </summary>
+        public async Task<(AuthRelayService relay, ApplicationUserDTO user)> SignedInAsync(Guid? companyId = null)
+        {
+            var relay = NewRelay();
+            var email = $"{Guid.NewGuid():N}@example.com";
+            var user = await relay.CreateUserAsync(new CreateApplicationUserDTO { Email = email, Password = "secret", FirstName = "Ann", Surname = "Lee", CompanyId = companyId });
+            relay.SetAuthorizationToken(await relay.LoginUserAsync(new AuthenticationRequest { Email = email, Password = "secret" }));
+            return (relay, user);
         }
 
         /// <summary>

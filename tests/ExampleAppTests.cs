@@ -30,12 +30,9 @@ namespace Melbenor.Web.Common.AuthClient.Tests
 
         private async Task<string> NewUserAsync()
         {
-            var relay = server.NewRelay();
-            var email = $"{Guid.NewGuid():N}@example.com";
-            var user = await relay.CreateUserAsync(new CreateApplicationUserDTO { Email = email, Password = "secret" });
-            relay.SetAuthorizationToken(await relay.LoginUserAsync(new AuthenticationRequest { Email = email, Password = "secret" }));
+            var (relay, user) = await server.SignedInAsync();
             await relay.AddClaimsAsync(Guid.Parse(user.Id), new[] { new ClaimDTO { Type = "Role", Value = "Admin" } });
-            return email;
+            return user.Email;
         }
 
         private static HttpRequestMessage WithCookie(HttpMethod method, string path, string cookie)
