@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Linq;
 using System.Security.Claims;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Melbenor.Web.Common.AuthClient.Tests
@@ -60,6 +61,19 @@ namespace Melbenor.Web.Common.AuthClient.Tests
             store.AddUser(user);
 
             Assert.Equal("Anna", store.GetUser(IdentityOf(user.Id)).FindFirst("FirstName").Value);
+        }
+
+        [Fact]
+        public void ConcurrentLoginsOfTheSameUserKeepItStored()
+        {
+            var store = NewStore();
+            var user = NewUser("Ann");
+
+            // Two logins at once, each on a thread of its own.
+            void Logins() { for (var i = 0; i < 20000; i++) store.AddUser(user); }
+            Task.WaitAll(Task.Factory.StartNew(Logins, TaskCreationOptions.LongRunning), Task.Factory.StartNew(Logins, TaskCreationOptions.LongRunning));
+
+            Assert.NotEmpty(store.GetUser(IdentityOf(user.Id)).Claims);
         }
 
         [Fact]

@@ -33,19 +33,25 @@ namespace Melbenor.Web.Common.AuthClient.IdentityStore
 
             var id = GetUserId( user );
 
-            if( !UsersDictionary.ContainsKey( id ) )
-                return new ClaimsPrincipal();
+            lock( UsersDictionary )
+            {
+                if( !UsersDictionary.ContainsKey( id ) )
+                    return new ClaimsPrincipal();
 
-            return new ClaimsPrincipal( UsersDictionary[ id ] );
+                return new ClaimsPrincipal( UsersDictionary[ id ] );
+            }
         }
 
         public bool ClearUser( string id )
          {
-            if( !UsersDictionary.ContainsKey( id ) )
-                return false;
+            lock( UsersDictionary )
+            {
+                if( !UsersDictionary.ContainsKey( id ) )
+                    return false;
 
-            UsersDictionary.Remove( id );
-            return true;
+                UsersDictionary.Remove( id );
+                return true;
+            }
         }
 
         public bool ClearUser(IIdentity user)
@@ -60,14 +66,17 @@ namespace Melbenor.Web.Common.AuthClient.IdentityStore
         {
             var identity = user.ToIdentity();
 
-            // Re-adding a user replaces the stored identity, so claims reflect the latest DTO.
-            if( UsersDictionary.ContainsKey( user.Id ) )
+            lock( UsersDictionary )
             {
-                UsersDictionary.Remove( user.Id );
-            }
+                // Re-adding a user replaces the stored identity, so claims reflect the latest DTO.
+                if( UsersDictionary.ContainsKey( user.Id ) )
+                {
+                    UsersDictionary.Remove( user.Id );
+                }
 
-            UsersDictionary.Add( user.Id, identity );
-            return true;
+                UsersDictionary.Add( user.Id, identity );
+                return true;
+            }
         }
 
         /// <summary>
